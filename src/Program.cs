@@ -192,7 +192,7 @@ public class Program
         var request = TicketComposer.SampleRequest(width);
         // Preview uses fixed settings (CP850, 4 feed lines, cut, no drawer) and ignores the
         // settings file.
-        var built = TicketComposer.Compose(request, "CP850", 4, cutPaper: true, openDrawer: false);
+        var built = TicketComposer.Compose(request, "CP850", 4, cutDefault: true, openDrawerDefault: false);
 
         // The argument after "--out" is the output path. If "--out" is absent or last, the preview
         // goes to the console.
