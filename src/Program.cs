@@ -66,8 +66,9 @@ public class Program
             if (int.TryParse(portEnv, out var portFromEnv))
             {
                 port = PrintServiceOptions.ClampPort(portFromEnv);
-                options.Port = port;
             }
+
+            options.Port = port;
 
             // Loopback only: nothing outside this PC can connect, and the origin checks further
             // limit which pages may call.

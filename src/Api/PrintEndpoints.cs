@@ -10,9 +10,9 @@ public static class PrintEndpoints
     {
         // Health also lists the printers and resolves the code page, so a bad CodePage setting
         // shows up here under the name that will actually be used.
-        app.MapGet("/health", (IPrinterPort printers, Microsoft.Extensions.Options.IOptions<PrintServiceOptions> options) =>
+        // The startup snapshot holds the port that the service really listens on.
+        app.MapGet("/health", (IPrinterPort printers, PrintServiceOptions opts) =>
         {
-            var opts = options.Value;
             return Results.Ok(new HealthResponse
             {
                 Status = "ok",
