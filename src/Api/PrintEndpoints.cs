@@ -32,7 +32,7 @@ public static class PrintEndpoints
             await PrintAsync(request, printers, options.Value, logs.CreateLogger("Ticket"), sample: false, ct));
 
         // Prueba de impresora: sin ticket ni líneas imprime el ticket de muestra.
-        app.MapPost("/test", async (PrintTicketRequest request, IPrinterPort printers, Microsoft.Extensions.Options.IOptions<PrintServiceOptions> options, ILoggerFactory logs, CancellationToken ct) =>
+        app.MapPost("/test", async (PrintTicketRequest? request, IPrinterPort printers, Microsoft.Extensions.Options.IOptions<PrintServiceOptions> options, ILoggerFactory logs, CancellationToken ct) =>
         {
             var opts = options.Value;
             var logger = logs.CreateLogger("Test");
