@@ -24,9 +24,8 @@ public static class OriginGuard
         if (!Uri.TryCreate(origin, UriKind.Absolute, out var uri)) return false;
         if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return false;
         var host = uri.Host;
-        // Uri.Host gives IPv6 addresses in brackets, so the "::1" comparison does not match
-        // "[::1]".
-        return host == "localhost" || host == "127.0.0.1" || host == "::1";
+        // Uri.Host gives IPv6 addresses in brackets, hence "[::1]".
+        return host == "localhost" || host == "127.0.0.1" || host == "[::1]";
     }
 
     public static WebApplicationBuilder AddNorlazaCors(this WebApplicationBuilder builder, PrintServiceOptions options)
