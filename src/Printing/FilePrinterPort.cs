@@ -28,9 +28,9 @@ public sealed class FilePrinterPort : IPrinterPort
 
     public async Task PrintRawAsync(string printerName, byte[] data, CancellationToken cancellationToken = default)
     {
-        // printerName is only logged. Every ticket goes to its own file, named by UTC time to the
-        // millisecond.
-        var fileName = $"ticket-{DateTime.UtcNow:yyyyMMddHHmmssfff}.bin";
+        // printerName is only logged. Every print job goes to its own file, named by UTC time to
+        // the millisecond plus a unique suffix, since copies go out within the same millisecond.
+        var fileName = $"ticket-{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.bin";
         var path = Path.Combine(_outputDir, fileName);
         await File.WriteAllBytesAsync(path, data, cancellationToken);
         _logger.LogInformation("Ticket RAW escrito en {Path} ({Bytes} bytes) para {Printer}", path, data.Length, printerName);
