@@ -110,7 +110,7 @@ public sealed class EscPosEncoder
         var xh = (widthBytes >> 8) & 0xFF;
         var yl = height & 0xFF;
         var yh = (height >> 8) & 0xFF;
-        _buffer.Add(Gs); _buffer.Add(0x76); _buffer.Add(0x00); _buffer.Add(0x00);
+        _buffer.Add(Gs); _buffer.Add(0x76); _buffer.Add(0x30); _buffer.Add(0x00);
         _buffer.Add((byte)xl); _buffer.Add((byte)xh); _buffer.Add((byte)yl); _buffer.Add((byte)yh);
         // packed must hold exactly widthBytes*height bytes, otherwise the printer reads following
         // commands as image data.
