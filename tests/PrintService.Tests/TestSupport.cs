@@ -11,14 +11,21 @@ namespace NorlaZa.PrintService.Tests;
 
 internal static class TestSupport
 {
+    private static readonly string Root = Directory.CreateTempSubdirectory("print-service-tests-").FullName;
+
     /// <summary>
     /// Points HOME at a temporary folder before any test runs, so no test reads or leaves a
     /// settings file in the real settings folder.
     /// </summary>
     [ModuleInitializer]
-    internal static void UseTemporaryHome() => Environment.SetEnvironmentVariable("HOME", NewTempDirectory());
+    internal static void UseTemporaryHome()
+    {
+        Environment.SetEnvironmentVariable("HOME", NewTempDirectory());
+        // Every folder the tests create lies under one root, removed when the test run ends.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, recursive: true);
+    }
 
-    internal static string NewTempDirectory() => Directory.CreateTempSubdirectory("print-service-tests-").FullName;
+    internal static string NewTempDirectory() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
 
     /// <summary>The real Program, with its printer port replaced.</summary>
     internal static WebApplicationFactory<Program> WithPrinters(IPrinterPort printers) =>
