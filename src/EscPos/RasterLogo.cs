@@ -99,7 +99,7 @@ public static class RasterLogo
         {
             var length = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(offset));
             // A negative or overflowing length rejects the whole file instead of throwing later.
-            if (length < 0 || offset + 12 + length > png.Length) return false;
+            if (length < 0 || length > png.Length - offset - 12) return false;
             var type = System.Text.Encoding.ASCII.GetString(png, offset + 4, 4);
             var data = png.AsSpan(offset + 8, length);
             if (type == "IHDR") ihdr = data.ToArray();
@@ -122,7 +122,8 @@ public static class RasterLogo
         var stride = width * channels;
 
         byte[] raw;
-        // The inflated size is known in advance: one filter byte plus stride bytes per row.
+        // The inflated size is known in advance: one filter byte plus stride bytes per row, and
+        // inflation stops there.
         try { raw = ZlibDecompress(idat.ToArray(), (stride + 1) * height); }
         catch { return false; }
 
@@ -162,16 +163,16 @@ public static class RasterLogo
 
     // PNG data = zlib stream (RFC 1950: CMF/FLG, deflate, adler32) — System.IO.Compression.DeflateStream
     // es raw deflate, así que se quita el header de 2 bytes y el trailer adler32.
-    private static byte[] ZlibDecompress(byte[] zlib, int hint)
+    private static byte[] ZlibDecompress(byte[] zlib, int maxLength)
     {
         // 6 bytes is the 2-byte zlib header plus the 4-byte adler32 trailer, and the adler32 is
         // not verified.
         if (zlib.Length < 6) throw new InvalidDataException();
         using var rawInput = new MemoryStream(zlib, 2, zlib.Length - 6);
         using var inflate = new DeflateStream(rawInput, CompressionMode.Decompress);
-        using var output = new MemoryStream(hint);
-        inflate.CopyTo(output);
-        return output.ToArray();
+        var output = new byte[maxLength];
+        var read = inflate.ReadAtLeast(output, maxLength, throwOnEndOfStream: false);
+        return output[..read];
     }
 
     private static byte[][]? Unfilter(byte[] raw, int width, int height, int channels)

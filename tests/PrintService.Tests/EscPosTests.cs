@@ -51,6 +51,13 @@ public sealed class EscPosTests
         var composed = TicketComposer.Compose(request, "CP850", 0, cutDefault: false, openDrawerDefault: false);
 
         Assert.Equal(Convert.FromHexString("1B401B7402" + "1B6101" + "1D763000" + "02000200" + "FF00FF00" + "0A" + "1B6100" + "780A"), composed.Bytes);
+
+        // Data that inflates past the rows is not read: the same logo prints without holding 64 MB.
+        request.LogoBase64 = Convert.ToBase64String(Png(16, 8, rows, trailingZeros: 64 << 20));
+        var allocated = GC.GetAllocatedBytesForCurrentThread();
+        var padded = TicketComposer.Compose(request, "CP850", 0, cutDefault: false, openDrawerDefault: false);
+        Assert.InRange(GC.GetAllocatedBytesForCurrentThread() - allocated, 0, 4 << 20);
+        Assert.Equal(composed.Bytes, padded.Bytes);
     }
 
     [Fact]
@@ -61,8 +68,9 @@ public sealed class EscPosTests
         Assert.Null(RasterLogo.FromBase64(Convert.ToBase64String(Png(2, 16, [0, 0, 0, 0, 0])), 58));
     }
 
-    /// <summary>A greyscale PNG of the given width holding the given filtered rows (CRCs left at zero).</summary>
-    private static byte[] Png(int width, byte bitDepth, byte[] filteredRows)
+    /// <summary>A greyscale PNG of the given width holding the given filtered rows, and any zeros compressed
+    /// after them (CRCs left at zero).</summary>
+    private static byte[] Png(int width, byte bitDepth, byte[] filteredRows, int trailingZeros = 0)
     {
         var header = new byte[13];
         BinaryPrimitives.WriteInt32BigEndian(header, width);
@@ -72,6 +80,7 @@ public sealed class EscPosTests
         using (var zlib = new ZLibStream(compressed, CompressionLevel.Optimal, leaveOpen: true))
         {
             zlib.Write(filteredRows);
+            zlib.Write(new byte[trailingZeros]);
         }
 
         var png = new MemoryStream();
