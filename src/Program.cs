@@ -187,9 +187,9 @@ public class Program
 
     private static int RunPreview(string[] args)
     {
-        const int colsDefault = 58;
+        const int defaultPaperWidthMm = 58;
         // Any argument exactly "80" selects 80. Everything else uses 58.
-        var width = args.Contains("80") ? 80 : colsDefault;
+        var width = args.Contains("80") ? 80 : defaultPaperWidthMm;
         var request = TicketComposer.SampleRequest(width);
         // Preview uses fixed settings (CP850, 4 feed lines, cut, no drawer) and ignores the
         // settings file.
@@ -197,10 +197,10 @@ public class Program
 
         // The argument after "--out" is the output path. If "--out" is absent or last, the preview
         // goes to the console.
-        var outIdx = args.SkipWhile(a => !string.Equals(a, "--out", StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault();
-        if (!string.IsNullOrWhiteSpace(outIdx))
+        var outPath = args.SkipWhile(a => !string.Equals(a, "--out", StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault();
+        if (!string.IsNullOrWhiteSpace(outPath))
         {
-            File.WriteAllText(outIdx, built.Preview);
+            File.WriteAllText(outPath, built.Preview);
         }
         else
         {
