@@ -54,10 +54,10 @@ public class Program
             builder.Host.UseWindowsService(opt => opt.ServiceName = "NorlaZaPrint");
 
             builder.Configuration.AddJsonFile(ConfigPaths.AppSettingsPath(), optional: true, reloadOnChange: true);
-            builder.Services.Configure<PrintServiceOptions>(builder.Configuration.GetSection("PrintService"));
+            builder.Services.Configure<PrintServiceOptions>(builder.Configuration.GetSection(PrintServiceOptions.SectionName));
             // The instance registered as a singleton below is this startup snapshot. Later edits
             // to the settings file do not change it.
-            options = builder.Configuration.GetSection("PrintService").Get<PrintServiceOptions>() ?? options;
+            options = builder.Configuration.GetSection(PrintServiceOptions.SectionName).Get<PrintServiceOptions>() ?? options;
             port = PrintServiceOptions.ClampPort(options.Port);
 
             // Port precedence: a parsable NORLAZA_PRINT_PORT beats the file, and the file beats
@@ -134,7 +134,7 @@ public class Program
             }
 
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
-            if (!doc.RootElement.TryGetProperty("PrintService", out var section))
+            if (!doc.RootElement.TryGetProperty(PrintServiceOptions.SectionName, out var section))
             {
                 return new PrintServiceOptions();
             }
